@@ -1,0 +1,3 @@
+namespace VoxelLauncher.Models;
+
+public sealed record MessageResponse(string Message);
