@@ -1,5 +1,6 @@
 namespace VoxelLauncher.Tests;
 
+[Collection(ServiceCollection.Name)]
 public sealed class LauncherConfigurationTests
 {
     [Fact]
