@@ -70,19 +70,12 @@ public sealed class GameInstaller : IDisposable
     /// <summary>Starts the game from its folder and does not wait for it.</summary>
     public void LaunchGame(string java, string ticket, Uri apiBaseUri)
     {
-        var startInfo = new ProcessStartInfo(java)
+        var startInfo = new ProcessStartInfo(
+            java,
+            ["-jar", "voxel2.jar", "--ticket", ticket, "--api", apiBaseUri.AbsoluteUri])
         {
             WorkingDirectory = gameFolder,
-            UseShellExecute = false,
         };
-        foreach (string argument in new[]
-                 {
-                     "-jar", "voxel2.jar", "--ticket", ticket, "--api", apiBaseUri.AbsoluteUri,
-                 })
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
         using Process? game = Process.Start(startInfo);
     }
 

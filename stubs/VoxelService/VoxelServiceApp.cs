@@ -49,7 +49,7 @@ public static class VoxelServiceApp
             }
 
             context.HttpContext.Items[typeof(Account)] = account;
-            context.HttpContext.Items[nameof(token)] = token;
+            context.HttpContext.Items["token"] = token;
             return await next(context);
         });
 
