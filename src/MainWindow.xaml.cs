@@ -480,7 +480,8 @@ public partial class MainWindow : Window
             ex is ApiException or InvalidDataException or InvalidOperationException or
             IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
-            if (authenticationView)
+            // Once sign-in has shown the dashboard, a later failure belongs to the dashboard.
+            if (authenticationView && AuthView.Visibility == Visibility.Visible)
             {
                 // Any failure on the sign-in screen also drops the remembered token. This includes
                 // a failed manual login, not only a failed restore.
