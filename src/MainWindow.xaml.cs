@@ -480,7 +480,7 @@ public partial class MainWindow : Window
             ex is ApiException or InvalidDataException or InvalidOperationException or
             IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
-            // Once sign-in has shown the dashboard, a later failure belongs to the dashboard.
+            // After sign-in shows the dashboard, a failure is shown there and the token is kept.
             if (authenticationView && AuthView.Visibility == Visibility.Visible)
             {
                 // Any failure on the sign-in screen also drops the remembered token. This includes
