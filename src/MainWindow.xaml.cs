@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         // token is not retried on every start.
         await ExecuteAsync(async () =>
         {
-            AuthenticationResponse response = await api.RefreshAsync(remembered!, lifetime.Token);
+            AuthenticationResponse response = await api.RefreshAsync(remembered, lifetime.Token);
             // Passing true keeps the newly returned refresh token stored in place of the one just
             // used.
             await CompleteAuthenticationAsync(response, rememberRefreshToken: true);
