@@ -300,7 +300,7 @@ public partial class MainWindow : Window
             AccountResponse response = await api.ActivateKeyAsync(gameKey, lifetime.Token);
             account = response.Account;
             GameKeyText.Clear();
-            DashboardStatusText.Text = (response.Product ?? "Voxel 2") + @" activated successfully.";
+            DashboardStatusText.Text = (response.Product ?? "Voxel 2") + " activated successfully.";
             await RefreshDashboardAsync();
         }, authenticationView: false);
     }
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
                 DashboardView.Visibility = Visibility.Collapsed;
                 AuthView.Visibility = Visibility.Visible;
                 LoginPassword.Clear();
-                AuthStatusText.Text = @"Signed out.";
+                AuthStatusText.Text = "Signed out.";
                 AuthStatusText.Foreground = new SolidColorBrush(Color.FromRgb(112, 226, 157));
             }
         }, authenticationView: false);
