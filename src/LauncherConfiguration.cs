@@ -6,7 +6,7 @@ public static class LauncherConfiguration
     {
         get
         {
-            string value = Environment.GetEnvironmentVariable("VOXEL2_API_BASE");
+            string? value = Environment.GetEnvironmentVariable("VOXEL2_API_BASE");
             string normalized = string.IsNullOrWhiteSpace(value)
                 ? "https://launcher.example/api/v1/"
                 : value.Trim();
